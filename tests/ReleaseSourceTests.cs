@@ -12,14 +12,16 @@ public sealed class ReleaseSourceTests : IDisposable
     }
     public void Dispose() => Directory.Delete(folder, true);
 
-    [Fact]
-    public async Task FolderSourceReadsMetadataAndDownloadsExactlySize()
+    async Task ReadsMetadataAndDownloadsExactlySize(string baseOrFolder)
     {
-        using var source = new ReleaseSource(folder);
+        using var source = new ReleaseSource(baseOrFolder);
         Assert.Equal("{}"u8.ToArray(), await source.ReadMetadataAsync("release.json", default));
         await source.DownloadAsync("package.nupkg", Destination, 10, default);
         Assert.Equal(10, new FileInfo(Destination).Length);
     }
+
+    [Fact]
+    public Task FolderSourceReadsMetadataAndDownloadsExactlySize() => ReadsMetadataAndDownloadsExactlySize(folder);
 
     [Fact]
     public async Task LoopbackHttpSourceReadsMetadataAndDownloadsUnderItsBase()
@@ -36,10 +38,7 @@ public sealed class ReleaseSourceTests : IDisposable
                 context.Response.Close();
             }
         });
-        using var source = new ReleaseSource($"http://localhost:{port}/releases");
-        Assert.Equal("{}"u8.ToArray(), await source.ReadMetadataAsync("release.json", default));
-        await source.DownloadAsync("package.nupkg", Destination, 10, default);
-        Assert.Equal(10, new FileInfo(Destination).Length);
+        await ReadsMetadataAndDownloadsExactlySize($"http://localhost:{port}/releases");
         await serving;
     }
 

@@ -108,8 +108,8 @@ public sealed class ReleaseVerifierTests
     [Fact]
     public void SpaceNeedsTwicePackageAndUnpackedPlus256MiB()
     {
-        const long required = 2 * 1234 + 2 * 5678 + 256L * 1024 * 1024;
-        ReleaseVerifier.RequireSpace(required, Release);
-        Assert.Throws<IOException>(() => ReleaseVerifier.RequireSpace(required - 1, Release));
+        const long required = 2 * 1234 + 2 * 5678 + 256L * 1024 * 1024; var release = Release;
+        ReleaseVerifier.RequireSpace(required, release);
+        Assert.Throws<IOException>(() => ReleaseVerifier.RequireSpace(required - 1, release));
     }
 }
