@@ -4,7 +4,7 @@ namespace Jaltalix.UpdateSecurity;
 /// of directory and baseUri is set.
 /// </summary>
 public sealed class ReleaseSource : IDisposable{
-const long MetadataLimit=64*1024;
+const long MetadataLimit=ReleaseVerifier.MetadataLimit;
 readonly string? directory;
 readonly Uri? baseUri;
 /// <summary>

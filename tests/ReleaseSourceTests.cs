@@ -63,7 +63,7 @@ public sealed class ReleaseSourceTests : IDisposable
     [Fact]
     public async Task MetadataOver64KiBIsRefused()
     {
-        File.WriteAllBytes(Path.Combine(folder, "big.json"), new byte[64 * 1024 + 1]);
+        File.WriteAllBytes(Path.Combine(folder, "big.json"), new byte[ReleaseVerifier.MetadataLimit + 1]);
         using var source = new ReleaseSource(folder);
         await Assert.ThrowsAsync<InvalidDataException>(() => source.ReadMetadataAsync("big.json", default));
     }
